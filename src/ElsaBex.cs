@@ -344,5 +344,31 @@ public class WircCom
       }
    }
 
+   public class WircInfo
+   {
+      public byte hwVersion { get; private set; }
+      public UInt16 fwVersion { get; private set; }
+      public UInt32 serialNumber { get; private set; }
+
+      public WircInfo(ZalveVia.Frame frame)
+      {
+         hwVersion = frame.Data[2];
+         fwVersion = BitConverter.ToUInt16(frame.Data, 3);
+         serialNumber = BitConverter.ToUInt32(frame.Data, 5);
+      }
+   }
+
+   public class WircRadioInfo
+   {
+      public byte radioLoc { get; private set; }
+      public Int16 frequOffset { get; private set; }
+
+      public WircRadioInfo(ZalveVia.Frame frame)
+      {
+         radioLoc = frame.Data[2];
+         frequOffset = BitConverter.ToInt16(frame.Data, 3);
+      }
+   }
+
 
 }
