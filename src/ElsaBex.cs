@@ -196,7 +196,7 @@ public class WircCom
 
             if (wircUart.inBufferLen > 0)
             {
-               string str = new string(wircUart.inBuffer);
+               string str = new string(wircUart.inBuffer, 0, wircUart.inBufferLen);
                NewLogReceived(str);
             }
 

@@ -98,15 +98,18 @@ namespace Tests
          Assert.True(Poll(() => wirc.paramInputLockTime == 0x1010));
       }
 
+      // the second text shorter than the first: each event carries its own text only
       [Fact]
-      public void DeviceLogArrivesThroughNewLog()
+      public void EachDeviceLogTextArrivesAloneThroughNewLog()
       {
-         string log = null;
-         wirc.NewLog += (sender, text) => log = text;
+         var logs = new List<string>();
+         wirc.NewLog += (sender, text) => logs.Add(text);
          Connect();
-         device.Log("battery low");
-         Assert.True(Poll(() => log != null));
-         Assert.StartsWith("battery low\r\n", log);
+         device.Log("a longer first message");
+         Assert.True(Poll(() => logs.Count == 1));
+         device.Log("hi");
+         Assert.True(Poll(() => logs.Count == 2));
+         Assert.Equal(["a longer first message\r\n", "hi\r\n"], logs);
       }
 
       [Fact]
