@@ -331,6 +331,7 @@ public class WircCom
          frame.Data[2] = (byte)(lt1);
          frame.Data[3] = (byte)(lt1 >> 8);
          frame.Length = 4;
+         frame.Header[1] = COM_ALVATEC_SIGNAL_ACK_REQ;
          wircUart.addFrameToTheSendingQueue(frame);
       }
 

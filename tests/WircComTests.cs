@@ -136,6 +136,22 @@ namespace Tests
          Connect();
       }
 
+      // more than the 31 frames the sending queue holds
+      [Fact]
+      public void ReadsAfterSetInputLockTimeAreAllAnswered()
+      {
+         int powerAnswers = 0;
+         wirc.NewParameters += (sender, param) => powerAnswers += param == WircParameters.Power ? 1 : 0;
+         Connect();
+         Assert.True(Poll(() => powerAnswers == 1));
+         wirc.setInputLockTime(500);
+         for (int i = 2; i <= 41; i++)
+         {
+            wirc.readParameter(WircParameters.Power);
+            Assert.True(Poll(() => powerAnswers == i));
+         }
+      }
+
       [Fact]
       public void OpenPortReportsAMissingNameOrPort()
       {
