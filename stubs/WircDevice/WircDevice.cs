@@ -26,6 +26,7 @@ namespace Stubs
 
       private readonly int master, slave;
       private readonly byte[] inBuf = new byte[256];
+      private readonly object writeLock = new object();
       private int inLen, inPos;
 
       public WircDevice()
@@ -151,7 +152,7 @@ namespace Stubs
 
       private void Write(byte[] bytes)
       {
-         lock (inBuf)
+         lock (writeLock)
          {
             write(master, bytes, bytes.Length);
          }
