@@ -463,23 +463,28 @@ namespace ZalveVia
 		   byte CRC1 = 0;
 		   byte CRC0 = 0;
 
+		   byte tmp = 3;
 		   buf[0] = _DLE;
 		   buf[1] = _STX;
 		   buf[2]=frameSeqN;
-		   buf[3] = _DLE;
-		   buf[4] = COM_ALVATEC_SIGNAL_ACK;
-         buf[5] = _DLE;
-		   buf[6] = _ETX;
+		   if (frameSeqN == _DLE)
+		   {
+		      buf[tmp++] = _DLE;
+		   }
+		   buf[tmp++] = _DLE;
+		   buf[tmp++] = COM_ALVATEC_SIGNAL_ACK;
+         buf[tmp++] = _DLE;
+		   buf[tmp++] = _ETX;
 
 		   CRC0 += buf[2];
 		   CRC1 += CRC0;
-		   CRC0 += buf[4];
+		   CRC0 += COM_ALVATEC_SIGNAL_ACK;
 		   CRC1 += CRC0;
 
-		   buf[7] = CRC1;
-		   buf[8] = CRC0;
+		   buf[tmp++] = CRC1;
+		   buf[tmp++] = CRC0;
 
-         serialPort.Write(buf, 0, 9);
+         serialPort.Write(buf, 0, tmp);
       }
 
       public Frame ReadFrame()

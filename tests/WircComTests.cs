@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO.Ports;
+using System.Linq;
 using System.Threading;
 using ElsaBex;
 using Stubs;
@@ -121,6 +122,10 @@ namespace Tests
          device.RadioTest(5, 1234);
          Assert.True(Poll(() => report != null));
          Assert.Equal("5 1234\r\n", report);
+         // sequence number 16 is DLE: the acknowledgement must escape it
+         device.RadioTest(6, 4321, 16);
+         Assert.True(Poll(() => report == "6 4321\r\n"));
+         Assert.True(Poll(() => device.Acknowledged.Contains((byte)16)));
       }
 
       [Fact]

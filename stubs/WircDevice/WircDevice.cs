@@ -1,7 +1,7 @@
 // Stand-in for the WIRC device, which isn't here: it opens a pseudo-terminal
 // pair, prints the slave's path, and speaks ZalveVia.Uart's framing from the
 // device's side on the master, answering from the device state it keeps.
-// Typed commands: "log TEXT" and "radiotest CHN VALUE"; it ends at end of input.
+// Typed commands: "log TEXT" and "radiotest CHN VALUE [SEQ]"; it ends at end of input.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -23,6 +23,8 @@ namespace Stubs
       // parameter id -> value bytes, as the device sends them after [0x04, id]
       public readonly ConcurrentDictionary<byte, byte[]> Params = new ConcurrentDictionary<byte, byte[]>();
       public string PortName { get; private set; }
+      // sequence numbers of the acknowledgements received
+      public readonly ConcurrentBag<byte> Acknowledged = new ConcurrentBag<byte>();
 
       private readonly int master, slave;
       private readonly byte[] inBuf = new byte[256];
@@ -57,9 +59,10 @@ namespace Stubs
          Write(Encoding.ASCII.GetBytes(text + "\r\n"));
       }
 
-      public void RadioTest(byte channel, UInt16 value)
+      // sequence number 0 asks no acknowledgement
+      public void RadioTest(byte channel, UInt16 value, byte seq = 0)
       {
-         Send(0, 0, MSGID_RADIO_TEST, 0, (byte)value, (byte)(value >> 8), channel);
+         Send(seq, seq == 0 ? (byte)0 : SIGNAL_ACK_REQ, MSGID_RADIO_TEST, 0, (byte)value, (byte)(value >> 8), channel);
       }
 
       public void Dispose()
@@ -108,6 +111,12 @@ namespace Stubs
       {
          byte seq = frame[0];
          byte[] data = frame[2..];
+         if (frame[1] == SIGNAL_ACK)
+         {
+            Console.WriteLine("acknowledgement for frame {0}", seq);
+            Acknowledged.Add(seq);
+            return;
+         }
          bool written = data.Length >= 3 && data[0] == MSGID_PARAM_WR && (data[1] == PARAMID_BUZZER_CTRL || data[1] == PARAMID_INPUT_LOCKTIME);
          if (written)
          {
@@ -168,10 +177,10 @@ namespace Stubs
             string[] words = line.Split(' ');
             if (words[0] == "log" && words.Length > 1)
                device.Log(line.Substring(4));
-            else if (words[0] == "radiotest" && words.Length == 3 && byte.TryParse(words[1], out byte channel) && UInt16.TryParse(words[2], out UInt16 value))
-               device.RadioTest(channel, value);
+            else if (words[0] == "radiotest" && words.Length >= 3 && byte.TryParse(words[1], out byte channel) && UInt16.TryParse(words[2], out UInt16 value) && byte.TryParse(words.Length > 3 ? words[3] : "0", out byte seq))
+               device.RadioTest(channel, value, seq);
             else
-               Console.WriteLine("commands: log TEXT, radiotest CHN VALUE");
+               Console.WriteLine("commands: log TEXT, radiotest CHN VALUE [SEQ]");
          }
       }
 
