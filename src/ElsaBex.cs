@@ -17,12 +17,12 @@ public class WircCom
    {
       static public readonly byte[] paramIdTbl = 
       {
-         2,    //COM_PARAMID_DEVICE_INFO
-         5,    //COM_PARAMID_RADIO_INFO
-         4,    //COM_PARAMID_POWER_STATUS
-         11,   //COM_PARAMID_BUZZER_CTRL
-         10,   //COM_PARAMID_INPUT_LOCKTIME
-         12    //COM_PARAMID_RADIO_CHANNEL
+         COM_PARAMID_DEVICE_INFO,
+         COM_PARAMID_RADIO_INFO,
+         COM_PARAMID_POWER_STATUS,
+         COM_PARAMID_BUZZER_CTRL,
+         COM_PARAMID_INPUT_LOCKTIME,
+         COM_PARAMID_RADIO_CHANNEL
       };
 
       public bool connected { get; private set; }

@@ -106,8 +106,8 @@ namespace ZalveVia
       {
          for (int i = 0; i < BUFFER_SIZE; i++)
          {
-            rxStatus[i] = 0;
-            txStatus[i] = 0;
+            rxStatus[i] = STS_FRAME_FREE;
+            txStatus[i] = STS_FRAME_FREE;
          }
 
          txWrPtr = 0;
