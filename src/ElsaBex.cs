@@ -44,28 +44,28 @@ public class WircCom
       public byte RADIO_LOC_INDIA = 2;
       public byte RADIO_LOC_JAPAN = 3;
 
-      public const byte COM_ALVATEC_SIGNAL_ACK_REQ = (byte)0x01;
+      public const byte COM_ALVATEC_SIGNAL_ACK_REQ = 0x01;
 
 
-      private const byte COM_ALVATEC_MSGID_PARAM_WR = (byte)0x02;
-      private const byte COM_ALVATEC_MSGID_PARAM_RD = (byte)0x03;
-      private const byte COM_ALVATEC_MSGID_PARAM = (byte)0x04;
-      private const byte COM_ALVATEC_MSGID_FS = (byte)0x05;
-      private const byte COM_ALVATEC_MSGID_RADIO_TEST = (byte)0x84;
+      private const byte COM_ALVATEC_MSGID_PARAM_WR = 0x02;
+      private const byte COM_ALVATEC_MSGID_PARAM_RD = 0x03;
+      private const byte COM_ALVATEC_MSGID_PARAM = 0x04;
+      private const byte COM_ALVATEC_MSGID_FS = 0x05;
+      private const byte COM_ALVATEC_MSGID_RADIO_TEST = 0x84;
 
-      private const byte COM_PARAMID_ALVATEC_PROTOCOL_VERSION = (byte)0x01;
-      private const byte COM_PARAMID_DEVICE_INFO = (byte)0x02;
-      private const byte COM_PARAMID_DEVICE_STATUS = (byte)0x03;
-      private const byte COM_PARAMID_POWER_STATUS = (byte)0x04;
-      private const byte COM_PARAMID_RADIO_INFO = (byte)0x05;
-      private const byte COM_PARAMID_INPUT_LOCKTIME = (byte)0x0A;
-      private const byte COM_PARAMID_BUZZER_CTRL = (byte)0x0B;
-      private const byte COM_PARAMID_RADIO_CHANNEL = (byte)0x0C;
+      private const byte COM_PARAMID_ALVATEC_PROTOCOL_VERSION = 0x01;
+      private const byte COM_PARAMID_DEVICE_INFO = 0x02;
+      private const byte COM_PARAMID_DEVICE_STATUS = 0x03;
+      private const byte COM_PARAMID_POWER_STATUS = 0x04;
+      private const byte COM_PARAMID_RADIO_INFO = 0x05;
+      private const byte COM_PARAMID_INPUT_LOCKTIME = 0x0A;
+      private const byte COM_PARAMID_BUZZER_CTRL = 0x0B;
+      private const byte COM_PARAMID_RADIO_CHANNEL = 0x0C;
 
 
-      private const byte COM_FSID_WRITE_SETTINGS = (byte)0x0A;
-      private const byte COM_FSID_SET_RADIO_BAND = (byte)0x0B;
-      private const byte COM_FSID_SET_FREQU_OFFSET = (byte)0x0C;
+      private const byte COM_FSID_WRITE_SETTINGS = 0x0A;
+      private const byte COM_FSID_SET_RADIO_BAND = 0x0B;
+      private const byte COM_FSID_SET_FREQU_OFFSET = 0x0C;
 
       private const UInt16 FLASH_PRG_CODE = 0x4321;
       private ZalveVia.Uart wircUart;
