@@ -196,8 +196,7 @@ public class WircCom
 
             if (wircUart.inBufferLen > 0)
             {
-               string str = new string(wircUart.inBuffer, 0, wircUart.inBufferLen);
-               NewLogReceived(str);
+               NewLogReceived(new string(wircUart.inBuffer, 0, wircUart.inBufferLen));
             }
 
             while (wircUart.RxAckFrameToRead > 0)
@@ -301,11 +300,8 @@ public class WircCom
                break;
 
             case COM_ALVATEC_MSGID_RADIO_TEST:
-            {
-               string str = string.Format("{0} {1}\r\n", frame.Data[4], BitConverter.ToUInt16(frame.Data, 2));
-               wircRadioTestEventReceived(str);
-            }
-            break;
+               wircRadioTestEventReceived(string.Format("{0} {1}\r\n", frame.Data[4], BitConverter.ToUInt16(frame.Data, 2)));
+               break;
          }
       }
       public void readParameter(WircParameters param )
