@@ -319,13 +319,13 @@ public class WircCom
          wircUart.addFrameToTheSendingQueue(frame);
       }
 
-      public void setInputLockTime(UInt16 lt1)
+      public void setInputLockTime(UInt16 lockTime)
       {
          ZalveVia.Frame frame = new ZalveVia.Frame();
          frame.Data[0] = COM_ALVATEC_MSGID_PARAM_WR;
          frame.Data[1] = COM_PARAMID_INPUT_LOCKTIME;
-         frame.Data[2] = (byte)(lt1);
-         frame.Data[3] = (byte)(lt1 >> 8);
+         frame.Data[2] = (byte)(lockTime);
+         frame.Data[3] = (byte)(lockTime >> 8);
          frame.Length = 4;
          frame.Header[1] = COM_ALVATEC_SIGNAL_ACK_REQ;
          wircUart.addFrameToTheSendingQueue(frame);
